@@ -8,6 +8,8 @@ namespace Bodega.LogicaNegocios
     /// </summary>
     public class LN_EASY
     {
-        public DataTable EjecutarSQL(String sql) { throw new NotImplementedException(); }
+        readonly BaseDatos bd = new BaseDatos("EASYGESTIONEMPRESARIAL");
+
+        public DataTable EjecutarSQL(String sql) { return bd.Consultar(sql); }
     }
 }

@@ -1,4 +1,5 @@
 using EntidadesPL.MODELO;
+using Newtonsoft.Json;
 using System;
 using System.Data;
 
@@ -9,19 +10,48 @@ namespace Bodega.LogicaNegocios
     /// </summary>
     public class LN_GENERAL
     {
-        public DataTable EjecutarConsulta(String sql) { throw new NotImplementedException(); }
+        readonly BaseDatos bd = new BaseDatos("BODEGA");
 
-        public DateTime FechaServer() { throw new NotImplementedException(); }
+        public DataTable EjecutarConsulta(String sql) { return bd.Consultar(sql); }
 
-        public bool ejecutarUpdate(String sql) { throw new NotImplementedException(); }
+        public DateTime FechaServer() { return Convert.ToDateTime(bd.Consultar("select getdate() as fecha").Rows[0]["fecha"]); }
+
+        public bool ejecutarUpdate(String sql) { return bd.Transaccion(cmd => BaseDatos.Ejecutar(cmd, sql)).Equals("OK"); }
 
         public String GrabarTabla(object[] tablas) { throw new NotImplementedException(); }
 
-        public String obtenerUbicacionesBap() { throw new NotImplementedException(); }
+        /// <summary>El mensaje que escribe Service1.generarMensajeJson.</summary>
+        static String Mensaje(String estado, String proceso, String mensaje)
+        {
+            return JsonConvert.SerializeObject(new[] { new { respuesta = estado, proceso = proceso, mensaje = mensaje } });
+        }
 
-        public String obtenerUbicacionBapCodigo(ModeloGeneral obj) { throw new NotImplementedException(); }
+        /// <summary>Las filas de la consulta en JSON o, sin datos o ante un fallo, el mensaje de error.</summary>
+        String Leer(String proceso, String sinDatos, String sql, params object[] valores)
+        {
+            try
+            {
+                DataTable dt = bd.Consultar(sql, valores);
+                return dt.Rows.Count > 0 ? JsonConvert.SerializeObject(dt) : Mensaje("error", proceso, sinDatos);
+            }
+            catch (Exception e) { return Mensaje("error", proceso, e.Message); }
+        }
 
-        public String obtenerBodegas() { throw new NotImplementedException(); }
+        public String obtenerUbicacionesBap()
+        {
+            return Leer("obtenerUbicacionesBap", "No existen ubicaciones BAP.", "select * from UBICACION_BAP (nolock) order by nombre");
+        }
+
+        public String obtenerUbicacionBapCodigo(ModeloGeneral obj)
+        {
+            return Leer("obtenerUbicacionBapCodigo", "No existe la ubicación BAP " + obj.ubOrigen + ".", "select * from UBICACION_BAP (nolock) where nombre=@p0", obj.ubOrigen);
+        }
+
+        public String obtenerBodegas()
+        {
+            return Leer("obtenerBodegas", "No existen bodegas con abastecimientos impresos.",
+                "select distinct substring(ap_estado, 9, 50) as bodega from PL_AprovisionamientoPicking (nolock) where ap_estado like 'impreso %' order by bodega");
+        }
 
         public String lecturaUbicacionUnificacion(ModeloGeneral obj) { throw new NotImplementedException(); }
 
