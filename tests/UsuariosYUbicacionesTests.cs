@@ -8,9 +8,7 @@ namespace Wcf_PelsaTixMovilApi.Tests
     {
         public UsuariosYUbicacionesTests()
         {
-            Servicio.Sql("delete from PL_Usuarios; delete from UBICACION_BAP; delete from PL_AprovisionamientoPicking;" +
-                "insert into PL_Usuarios values ('ana', 'clave', 'Ana Pérez');" +
-                "insert into UBICACION_BAP (nombre) values ('A-01'), ('B-02');");
+            Servicio.Reiniciar();
         }
 
         [Fact]
