@@ -65,9 +65,6 @@ namespace Bodega.LogicaNegocios
                 "select distinct substring(ap_estado, 9, 50) as bodega from PL_AprovisionamientoPicking (nolock) where ap_estado like 'impreso %' order by bodega");
         }
 
-        public String lecturaUbicacionUnificacion(ModeloGeneral obj) { throw new NotImplementedException(); }
-
-        public String lecturaArticuloUnificacion(ModeloGeneral obj) { throw new NotImplementedException(); }
 
         /// <summary>
         /// Las filas del ERP, una por lote, del producto del código leído, leído como lo lee Service1.guardarUnificacionDirectoList:
@@ -83,6 +80,32 @@ namespace Bodega.LogicaNegocios
             }
             else if (barras.EndsWith("SA")) { return erp.Consultar("exec PA_RM_InformacioNoUnificada @p0", barras.Substring(0, barras.Length - 2)); }
             return erp.Consultar("exec PA_RM_InformacionUnificada @p0", barras.Replace('/', '-'));
+        }
+
+        public String lecturaUbicacionUnificacion(ModeloGeneral obj)
+        {
+            return Leer("lecturaUbicacionUnificacion", "La ubicación " + obj.ubOrigen + " no existe o no tiene stock.",
+                "select * from PL_Lote_Ub (nolock) where lu_ubicacion_bap=@p0 and lu_stock>0 order by lu_codigo, lu_lote_bap", obj.ubOrigen);
+        }
+
+        /// <summary>Los lotes con stock en obj.ubOrigen del producto del código leído, con su descripción, upa y código de barras.</summary>
+        public String lecturaArticuloUnificacion(ModeloGeneral obj)
+        {
+            try
+            {
+                DataTable info = InformacionCodigo(obj.codBarra);
+                if (info.Rows.Count == 0) { return Mensaje("error", "lecturaArticuloUnificacion", "No existe información del código leído."); }
+                DataRow articulo = info.Rows[0];
+                DataTable lotes = bd.Consultar("select * from PL_Lote_Ub (nolock) where lu_ubicacion_bap=@p0 and lu_codigo=@p1 and lu_stock>0 order by lu_lote_bap", obj.ubOrigen, articulo["codigo"]);
+                if (lotes.Rows.Count == 0) { return Mensaje("error", "lecturaArticuloUnificacion", "La ubicación " + obj.ubOrigen + " no tiene stock del código leído."); }
+                foreach (String columna in new[] { "descripcion", "upa", "codigo_barra" })
+                {
+                    lotes.Columns.Add(columna, info.Columns[columna].DataType);
+                    foreach (DataRow dr in lotes.Rows) { dr[columna] = articulo[columna]; }
+                }
+                return JsonConvert.SerializeObject(lotes);
+            }
+            catch (Exception e) { return Mensaje("error", "lecturaArticuloUnificacion", e.Message); }
         }
 
         public String lecturaArticuloEntradaBap(ModeloGeneral obj)
@@ -101,7 +124,10 @@ namespace Bodega.LogicaNegocios
 
         public String GuardarEntradaSwitch(object[] vector) { return bd.Transaccion(cmd => GuardarMovimiento(cmd, vector)); }
 
-        public String GuardarEntradaSalidaSwitch(object[] salida, object[] entrada) { throw new NotImplementedException(); }
+        public String GuardarEntradaSalidaSwitch(object[] salida, object[] entrada)
+        {
+            return bd.Transaccion(cmd => { GuardarMovimiento(cmd, salida); GuardarMovimiento(cmd, entrada); });
+        }
 
         public String GuardarProcesoAbastecimientoSwitch(object[] vector, String solicitud, String movimiento) { throw new NotImplementedException(); }
    
