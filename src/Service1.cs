@@ -1241,7 +1241,7 @@ namespace Wcf_PelsaTixMovilApi
                 if (respuesta.Equals("OK")) { return generarMensajeJson("ok", "guardarSalidaExtraordinaria", "La Salida Extraordinaria se ha guardado correctamente."); }
                 return generarMensajeJson("error", "guardarSalidaExtraordinaria", "Se generó un error durante el guardado... \n" + respuesta + "\nIntente de nuevo");
             }
-            catch (System.Exception ex) { return generarMensajeJson("ok", "guardarSalidaExtraordinaria", "Error: " + ex.Message.ToString()); }
+            catch (System.Exception ex) { return generarMensajeJson("error", "guardarSalidaExtraordinaria", "Error: " + ex.Message.ToString()); }
         }
 
         ////////////////////////////PICKING DE SALIDAS ABASTECIMIENTO

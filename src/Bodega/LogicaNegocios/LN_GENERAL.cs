@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 
 namespace Bodega.LogicaNegocios
 {
@@ -118,9 +119,61 @@ namespace Bodega.LogicaNegocios
             catch (Exception e) { return Mensaje("error", "lecturaArticuloEntradaBap", e.Message); }
         }
 
-        public String solicitudExtraordinariaP(ModeloGeneral obj) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Las líneas liberadas y no guardadas de las solicitudes extraordinarias de la bodega obj.bodega, con la forma que
+        /// responde Service1.CargarInformacionSalidasBapList: cada línea con los lotes con stock en BAP de su producto.
+        /// </summary>
+        public String solicitudExtraordinariaP(ModeloGeneral obj)
+        {
+            try
+            {
+                DataTable lineas = bd.Consultar("select *, ap_cantidad_bap - isnull(ap_cantidad_enviada, 0) as pendiente from PL_AprovisionamientoPicking (nolock) " +
+                    "where ap_estado=@p0 and ap_observacion_aprovisionamiento='extraordinaria' and ap_estado_abast='liberado' order by ap_mov_cab, ap_codigo", "impreso " + obj.bodega);
+                if (lineas.Rows.Count == 0) { return Mensaje("error", "SolicitudesExtraordinariasPendientes", "No existen solicitudes extraordinarias pendientes de la bodega " + obj.bodega + "."); }
+                List<ExtraordinariasPendientesDetalle> lista = new List<ExtraordinariasPendientesDetalle>();
+                foreach (DataRow linea in lineas.Rows)
+                {
+                    String codigo = linea["ap_codigo"].ToString();
+                    DataTable info = erp.Consultar("exec PA_RM_InformacioNoUnificada @p0", codigo);
+                    DataTable lotes = bd.Consultar("select l.*, u.UB_ID from PL_Lote_Ub l (nolock) inner join UBICACION_BAP u (nolock) on u.nombre=l.lu_ubicacion_bap " +
+                        "where l.lu_codigo=@p0 and l.lu_stock>0 order by l.lu_fecha_cad, l.lu_ubicacion_bap", codigo);
+                    ExtraordinariasPendientesDetalle data = new ExtraordinariasPendientesDetalle
+                    {
+                        usuario = obj.usuario, solicitud = linea["ap_mov_cab"].ToString(), producto = codigo,
+                        cantidad = Convert.ToInt32(linea["pendiente"]), SolicitudDetalles = new List<SolicitudDetalle>()
+                    };
+                    foreach (DataRow lote in lotes.Rows)
+                    {
+                        DataRow erpLote = info.Rows.Cast<DataRow>().FirstOrDefault(r => r["lote_asignado"].Equals(lote["lu_lote_bap"]));
+                        data.SolicitudDetalles.Add(new SolicitudDetalle
+                        {
+                            lote = lote["lu_lote_bap"].ToString(), actual = 0, cantidad = 0, stock = Convert.ToInt32(lote["lu_stock"]),
+                            lote_producto = erpLote == null ? "" : erpLote["lote"].ToString(),
+                            codunif = erpLote == null ? codigo + "SA" : erpLote["codigo_unificado"].ToString(),
+                            ean = info.Rows.Count == 0 ? "" : info.Rows[0]["codigo_barra"].ToString(),
+                            fecha_caducidad = String.Format("{0:yyyy-MM-dd}", lote["lu_fecha_cad"]), fecha_elaboracion = String.Format("{0:yyyy-MM-dd}", lote["lu_fecha_elab"]),
+                            fecha = DateTime.Now.ToString(), estado = linea["ap_estado_abast"].ToString(), descripcion = linea["ap_descripcion"].ToString(),
+                            codigo = codigo, valor_proveedor = Convert.ToInt32(linea["ap_convertibilidad"]), ub_bap = lote["lu_ubicacion_bap"].ToString(),
+                            ub_picking = linea["ap_ubicacion_pk"].ToString(), bodega = obj.bodega, ub_id = Convert.ToInt32(lote["UB_ID"])
+                        });
+                    }
+                    lista.Add(data);
+                }
+                return JsonConvert.SerializeObject(lista);
+            }
+            catch (Exception e) { return Mensaje("error", "SolicitudesExtraordinariasPendientes", e.Message); }
+        }
 
-        public String LiberarSolicitudesExtraordinarias(String aprovisionamiento) { throw new NotImplementedException(); }
+        /// <summary>Libera la solicitud extraordinaria: sus líneas pasan a 'liberado'.</summary>
+        public String LiberarSolicitudesExtraordinarias(String aprovisionamiento)
+        {
+            int lineas = 0;
+            String resultado = bd.Transaccion(cmd => lineas = BaseDatos.Ejecutar(cmd, "update PL_AprovisionamientoPicking set ap_estado_abast='liberado' " +
+                "where ap_mov_cab=@p0 and ap_observacion_aprovisionamiento='extraordinaria'", aprovisionamiento));
+            if (!resultado.Equals("OK")) { return Mensaje("error", "LiberarSolicitudesExtraordinarias", resultado); }
+            if (lineas == 0) { return Mensaje("error", "LiberarSolicitudesExtraordinarias", "No existe la solicitud extraordinaria " + aprovisionamiento + "."); }
+            return Mensaje("ok", "LiberarSolicitudesExtraordinarias", "La solicitud extraordinaria " + aprovisionamiento + " ha sido liberada.");
+        }
 
         public String GuardarEntradaSwitch(object[] vector) { return bd.Transaccion(cmd => GuardarMovimiento(cmd, vector)); }
 
@@ -129,7 +182,28 @@ namespace Bodega.LogicaNegocios
             return bd.Transaccion(cmd => { GuardarMovimiento(cmd, salida); GuardarMovimiento(cmd, entrada); });
         }
 
-        public String GuardarProcesoAbastecimientoSwitch(object[] vector, String solicitud, String movimiento) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Guarda la salida a picking: el movimiento de vector[0..6], [7] las filas lap_* de los lotes enviados, [8] las líneas guardadas y
+        /// [9] las reservas de PL_AsignaListaSalida_tmp que se consumen. Con solicitud, sus líneas extraordinarias quedan 'guardado' con lo enviado.
+        /// </summary>
+        public String GuardarProcesoAbastecimientoSwitch(object[] vector, String solicitud, String movimiento)
+        {
+            return bd.Transaccion(cmd =>
+            {
+                GuardarMovimiento(cmd, vector);
+                Grabar(cmd, "PL_LotesAsignadosPicking", (DataTable)vector[7]);
+                foreach (DataRow dr in ((DataTable)vector[9]).Rows)
+                {
+                    BaseDatos.Ejecutar(cmd, "delete from PL_AsignaListaSalida_tmp where asl_codigo=@p0 and asl_ubicacion=@p1 and asl_godega=@p2", dr["asl_codigo"], dr["asl_ubicacion"], dr["asl_godega"]);
+                }
+                if (String.IsNullOrEmpty(solicitud)) { return; }
+                foreach (DataRow dr in ((DataTable)vector[8]).Rows)
+                {
+                    BaseDatos.Ejecutar(cmd, "update PL_AprovisionamientoPicking set ap_estado_abast='guardado', ap_cantidad_enviada=isnull(ap_cantidad_enviada, 0)+@p0 " +
+                        "where ap_mov_cab=@p1 and ap_codigo=@p2 and ap_observacion_aprovisionamiento='extraordinaria'", dr["cantidad"], solicitud, dr["codigo"]);
+                }
+            });
+        }
    
         /// <summary>
         /// Guarda un movimiento v = {ABASTESIMIENTO_UBICACION, PL_BODEGA, UBICACION, ABASTECIMIENTO_DET o null,
