@@ -31,7 +31,11 @@ namespace Bodega.LogicaNegocios
 
         public bool ejecutarUpdate(String sql) { return bd.Transaccion(cmd => BaseDatos.Ejecutar(cmd, sql)).Equals("OK"); }
 
-        public String GrabarTabla(object[] tablas) { throw new NotImplementedException(); }
+        /// <summary>Inserta las filas de cada tabla en la tabla que nombra su TableName, todo o nada: "OK" o el mensaje del fallo.</summary>
+        public String GrabarTabla(object[] tablas)
+        {
+            return bd.Transaccion(cmd => { foreach (DataTable dt in tablas) { Grabar(cmd, dt.TableName, dt); } });
+        }
 
         /// <summary>El mensaje que escribe Service1.generarMensajeJson.</summary>
         static String Mensaje(String estado, String proceso, String mensaje)
