@@ -70,7 +70,6 @@ namespace Bodega.LogicaNegocios
                 "select distinct substring(ap_estado, 9, 50) as bodega from PL_AprovisionamientoPicking (nolock) where ap_estado like 'impreso %' order by bodega");
         }
 
-
         /// <summary>
         /// Las filas del ERP, una por lote, del producto del código leído, leído como lo lee Service1.guardarUnificacionDirectoList:
         /// un número por EAN y luego como código unificado; terminado en SA, el código sin SA; si no, el unificado con / como -.
@@ -208,7 +207,7 @@ namespace Bodega.LogicaNegocios
                 }
             });
         }
-   
+
         /// <summary>
         /// Guarda un movimiento v = {ABASTESIMIENTO_UBICACION, PL_BODEGA, UBICACION, ABASTECIMIENTO_DET o null,
         /// ABASTESIMIENTO_UBICACION_CAB, PL_PerchadoMovil, PL_Lote_Ub}: la cabecera toma el id que da la base y sus líneas lo llevan.
