@@ -17,7 +17,9 @@ namespace Wcf_PelsaTixMovilApi.Tests
                 "insert into PL_AprovisionamientoPicking (ap_movimiento, ap_mov_cab, ap_estado, ap_estado_abast, ap_codigo, ap_descripcion, ap_nombre, ap_ubicacion_pk," +
                 " ap_cantidad_bap, ap_unidades_bap, ap_cantidad_picking, ap_convertibilidad, ap_observacion_aprovisionamiento) values" +
                 " (12, 'M-12', 'impreso MATRIZ', 'pendiente', 'P1', 'PARACETAMOL 500', 'A-01', 'T-01', 6, 10, 144, 24, 'abast pk')," +
-                " (12, 'M-12', 'impreso MATRIZ', 'pendiente', 'P2', 'IBUPROFENO 400', 'B-02', 'T-02', 3, 10, 72, 24, 'abast pk');");
+                " (12, 'M-12', 'impreso MATRIZ', 'pendiente', 'P2', 'IBUPROFENO 400', 'B-02', 'T-02', 3, 10, 72, 24, 'abast pk')," +
+                // una solicitud extraordinaria ya guardada de la misma bodega no cuenta en el abastecimiento
+                " (12, 'SE-1', 'impreso MATRIZ', 'guardado', 'P1', 'PARACETAMOL 500', 'A-01', 'T-01', 1, 10, 24, 24, 'extraordinaria');");
         }
 
         /// <summary>Cada lote a tomar como "producto lote ubicación cajas".</summary>
@@ -40,7 +42,7 @@ namespace Wcf_PelsaTixMovilApi.Tests
         {
             Assert.Equal(new[] { "P1 L1 A-01 4", "P1 L2 B-02 2", "P2 L3 B-02 3" }, Lotes(Servicio.PostJson("ReservarInformacionSalidasBap", Bodega)));
             Assert.Equal("P1 A-01 6 ana,P2 B-02 3 ana", Servicio.Valor("select group_concat(asl_codigo, ' ', asl_ubicacion, ' ', asl_cantidad, ' ', asl_usuario order by asl_codigo) from PL_AsignaListaSalida_tmp"));
-            Assert.Equal("P1 6 guardado,P2 3 guardado", Servicio.Valor("select group_concat(ap_codigo, ' ', ap_cantidad_enviada, ' ', ap_estado_abast order by ap_codigo) from PL_AprovisionamientoPicking"));
+            Assert.Equal("P1 6 guardado,P2 3 guardado", Servicio.Valor("select group_concat(ap_codigo, ' ', ap_cantidad_enviada, ' ', ap_estado_abast order by ap_codigo) from PL_AprovisionamientoPicking where ap_mov_cab='M-12'"));
         }
 
         [Fact]

@@ -176,6 +176,7 @@ delimiter //
 create procedure PA_PL_LoginUsuario(in usuario varchar(50), in pass varchar(100))
     select * from PL_Usuarios where us_usuario = usuario and us_pass = pass;
 //
+-- the BAP lots with stock of the products of the warehouse's last printed replenishment
 create procedure PA_DatosPedidoLote(in estado varchar(60))
     select distinct l.lu_codigo, l.lu_fecha_cad, l.lu_ubicacion_bap, l.lu_lote_bap, l.lu_stock, a.codigo_barra,
            r.rfl_codigo_barras_unificado, r.rfl_lote, date_format(l.lu_fecha_cad, '%Y-%m-%d') as fecha, u.UB_ID,
@@ -186,7 +187,8 @@ create procedure PA_DatosPedidoLote(in estado varchar(60))
     join UBICACION_BAP u on u.nombre = l.lu_ubicacion_bap
     left join EASYGESTIONEMPRESARIAL.tbl_articulos a on a.codigo = l.lu_codigo
     left join EASYGESTIONEMPRESARIAL.tbl_registro_fecha_lote r on r.rfl_codigo = l.lu_codigo and r.rfl_lote_asignado = l.lu_lote_bap
-    where p.ap_estado = estado
+    where p.ap_estado = estado and p.ap_observacion_aprovisionamiento like '% pk'
+      and p.ap_movimiento = (select max(ap_movimiento) from PL_AprovisionamientoPicking where ap_estado = estado)
     order by l.lu_codigo, fecha;
 //
 delimiter ;
