@@ -1281,7 +1281,7 @@ namespace Wcf_PelsaTixMovilApi
                         data.usuario = usuario; data.solicitud = movimiento; data.producto = dr["codigo"].ToString();
                         data.cantidad = 0;
                         data.SolicitudDetalles = new List<SolicitudDetalle>();
-                        dt.DefaultView.RowFilter = "codigo = '" + dr["codigo"].ToString() + "' and ubicacion = '" + dr["ubicacion"].ToString() + "'";
+                        dt.DefaultView.RowFilter = "codigo = '" + dr["codigo"].ToString() + "' and ubicacion = '" + dr["ubicacion"].ToString() + "' and etiqueta = '" + dr["etiqueta"].ToString() + "'";
                         foreach (DataRow prod in dt.DefaultView.ToTable().Rows)
                         {
                             if (!data.SolicitudDetalles.Exists(x => x.codigo.Equals(prod["codigo"].ToString()) && x.ub_bap.Equals(prod["ubicacion"].ToString())))
@@ -1376,7 +1376,7 @@ namespace Wcf_PelsaTixMovilApi
                         data.usuario = usuario; data.solicitud = apro; data.producto = dr["codigo"].ToString();
                         data.cantidad = 0;
                         data.SolicitudDetalles = new List<SolicitudDetalle>();
-                        dt.DefaultView.RowFilter = "codigo = '" + dr["codigo"].ToString() + "' and ubicacion = '" + dr["ubicacion"].ToString() + "'";
+                        dt.DefaultView.RowFilter = "codigo = '" + dr["codigo"].ToString() + "' and ubicacion = '" + dr["ubicacion"].ToString() + "' and etiqueta = '" + dr["etiqueta"].ToString() + "'";
                         foreach (DataRow prod in dt.DefaultView.ToTable().Rows)
                         {
                             if (!data.SolicitudDetalles.Exists(x => x.codigo.Equals(prod["codigo"].ToString()) && x.ub_bap.Equals(prod["ubicacion"].ToString())))
