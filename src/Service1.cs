@@ -814,7 +814,7 @@ namespace Wcf_PelsaTixMovilApi
         //MÉTODO PARA INGRESAR SI LA UBICACIÓN EXISTE O CREARLA
         private void IngresoUbicacionBapS(String codigo, String fvenc, String feche, String lote, String ubicacion, Int32 cantidad, Boolean cu)
         {
-            DataTable dtst = tblUbap.Copy(); dtst.DefaultView.RowFilter = "lu_codigo= '" + codigo + "' and lu_lote_bap='" + lote + "'"; dtst = dtst.DefaultView.ToTable();
+            DataTable dtst = tblUbap.Copy(); dtst.DefaultView.RowFilter = "lu_codigo= '" + codigo + "' and lu_ubicacion_bap='" + ubicacion + "' and lu_lote_bap='" + lote + "'"; dtst = dtst.DefaultView.ToTable();
             if (dtst.Rows.Count > 0) { if (cu == true) { foreach (DataRow item in tblUbap.Rows) { if (item["lu_codigo"].Equals(codigo) && item["lu_ubicacion_bap"].Equals(ubicacion) && item["lu_lote_bap"].Equals(lote)) { item["lu_stock"] = Int32.Parse(item["lu_stock"].ToString()) - 1; return; } } } else { foreach (DataRow item in tblUbap.Rows) { if (item["lu_codigo"].Equals(codigo) && item["lu_ubicacion_bap"].Equals(ubicacion) && item["lu_lote_bap"].Equals(lote)) { item["lu_stock"] = Int32.Parse(item["lu_stock"].ToString()) - cantidad; return; } } } }
             else
             {

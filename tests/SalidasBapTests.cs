@@ -58,5 +58,17 @@ namespace Wcf_PelsaTixMovilApi.Tests
             Assert.Equal("L1 -4,L2 -2,L3 -3", Servicio.Valor("select group_concat(lap_asignacion, ' ', lap_cantidad order by lap_asignacion) from PL_LotesAsignadosPicking"));
             Assert.Equal(0L, Servicio.Valor("select count(*) from PL_AsignaListaSalida_tmp"));
         }
+
+        [Fact]
+        public void GuardarSalidasBapDescuentaUnLoteEnCadaUbicacionDondeEsta()
+        {
+            Servicio.Sql("update PL_Lote_Ub set lu_stock=2 where lu_lote_bap='L3'; insert into PL_Lote_Ub values ('P2', '2028-01-31', '2026-02-01', 'A-01', 'L3', 1)");
+            JArray lista = Servicio.PostJson("ReservarInformacionSalidasBap", Bodega);
+            Assert.Equal(new[] { "P1 L1 A-01 4", "P1 L2 A-01 2", "P2 L3 A-01 1", "P2 L3 B-02 2" }, Lotes(lista));
+            foreach (JToken lote in lista.SelectMany(p => p["SolicitudDetalles"])) { lote["actual"] = lote["cantidad"]; }
+            Assert.Equal("ok", Servicio.PostJson("GuardarSalidasBap", lista.ToString())[0]["respuesta"]);
+            Assert.Equal("P2 A-01 L3 0,P2 B-02 L3 0", Servicio.Valor("select group_concat(lu_codigo, ' ', lu_ubicacion_bap, ' ', lu_lote_bap, ' ', lu_stock order by lu_ubicacion_bap) from PL_Lote_Ub where lu_codigo='P2'"));
+            Assert.Equal("P2 A-01 0,P2 B-02 0", Servicio.Valor("select group_concat(b.PR_COD, ' ', u.nombre, ' ', b.stock_proveedor order by u.nombre) from PL_BODEGA b join UBICACION_BAP u on u.UB_ID=b.ub_id where b.PR_COD='P2'"));
+        }
     }
 }
