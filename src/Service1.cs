@@ -804,7 +804,7 @@ namespace Wcf_PelsaTixMovilApi
                 else
                 {
                     dr["lu_codigo"] = codigo; dr["lu_fecha_cad"] = fvenc.Replace('/', '-'); dr["lu_fecha_elab"] = felab.Replace('/', '-');
-                    dr["lu_ubicacion_bap"] = ubicacion; dr["lu_lote_bap"] = lasignado; dr["lu_stock"] = cantidades;
+                    dr["lu_ubicacion_bap"] = ubicacion; dr["lu_lote_bap"] = lasignado; dr["lu_stock"] = 0 - cantidades;
                 }
                 tblUbap.Rows.Add(dr);
             }
@@ -1192,7 +1192,7 @@ namespace Wcf_PelsaTixMovilApi
                         else
                         {
                             valor2 = dtUbicacion.Select("pr_cod = '" + ped["codigo"].ToString() + "' ");
-                            if (valor2.Length == 0) { return generarMensajeJson("ok", "guardarSalidaExtraordinaria", "No se ha econtrado una ubicación o no existe creado el artículo " + ped["codigo"].ToString()); }
+                            if (valor2.Length == 0) { return generarMensajeJson("error", "guardarSalidaExtraordinaria", "No se ha econtrado una ubicación o no existe creado el artículo " + ped["codigo"].ToString()); }
                             dr2 = valor2[0];
                             dr2["STOCKCAJA"] = Convert.ToInt32(dr2["STOCKCAJA"]) + (Convert.ToInt32(ped["cantidad"]) * Convert.ToInt32(valor[0]["valor_proveedor"]));
                         }
@@ -1529,7 +1529,7 @@ namespace Wcf_PelsaTixMovilApi
                 }
                 return dscargar;
             }
-            catch (Exception) { return dsvacio; }
+            catch (Exception) { throw; }
         }
 
         public DataTable Lotes(DataTable data,DataTable dtDatosProducto,int total)
@@ -1590,7 +1590,7 @@ namespace Wcf_PelsaTixMovilApi
                                     {
                                         sql = "exec PA_RM_InformacioNoUnificada '" + textoSql(item["codigo"].ToString()) + "'";
                                         zz = new LN_EASY().EjecutarSQL(sql);
-                                        Int32 stock = Int32.Parse(dt2.Rows[0]["lu_stock"].ToString());
+                                        Int32 stock = Int32.Parse(dt2.Rows[nn]["lu_stock"].ToString());
                                         if (stock > cantidad)
                                         {
                                             item["cantidad"] = cantidad; item["etiqueta"] = dr["lu_lote_bap"];

@@ -66,6 +66,15 @@ namespace Wcf_PelsaTixMovilApi.Tests
         }
 
         [Fact]
+        public void GuardadoSolicitudesExtraordinariasRestaAunqueElLoteYaNoTengaFila()
+        {
+            String solicitud = SolicitudAtendida(4, 1, 3);
+            Servicio.Sql("delete from PL_Lote_Ub where lu_lote_bap='L3'");
+            Assert.Equal("ok", Servicio.PostJson("GuardadoSolicitudesExtraordinarias", solicitud)[0]["respuesta"]);
+            Assert.Equal(-3, Servicio.Valor("select lu_stock from PL_Lote_Ub where lu_lote_bap='L3'"));
+        }
+
+        [Fact]
         public void GuardadoSolicitudesExtraordinariasConUbicacionDesconocidaDaErrorSinCambiarNada()
         {
             JObject solicitud = JObject.Parse(SolicitudAtendida(4));
