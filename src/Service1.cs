@@ -1487,7 +1487,6 @@ namespace Wcf_PelsaTixMovilApi
 
         public DataTable simplificar(DataTable datos,DataTable Lotes)
         {
-            DataTable dsvacio = datos.Clone();
             try
             {
                 DataTable dscargar = datos.Clone();
