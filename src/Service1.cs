@@ -282,7 +282,7 @@ namespace Wcf_PelsaTixMovilApi
                         dtmaster.Rows.Add(dr);
                         DataTable dttest = tblUbap.Copy();
                         dttest.DefaultView.RowFilter = "lu_lote_bap='" + ubiorigen["lu_lote_bap"].ToString() + "'";
-                        if (dttest.DefaultView.ToTable().Rows.Count > 0) { foreach (DataRow tstca in tblUbap.Rows) { if (tstca["lu_lote_bap"].Equals(ubiorigen["lu_lote_bap"].ToString())) { tstca["lu_stock"] = Int32.Parse(tstca["lu_stock"].ToString()) + Int32.Parse(ubiorigen["lu_stock"].ToString()); break; } } }
+                        if (dttest.DefaultView.ToTable().Rows.Count > 0) { foreach (DataRow drStock in tblUbap.Rows) { if (drStock["lu_lote_bap"].Equals(ubiorigen["lu_lote_bap"].ToString())) { drStock["lu_stock"] = Int32.Parse(drStock["lu_stock"].ToString()) + Int32.Parse(ubiorigen["lu_stock"].ToString()); break; } } }
                         else
                         {
                             DataRow dttest2 = tblUbap.NewRow(); dttest2["lu_codigo"] = ubiorigen["lu_codigo"];dttest2["lu_fecha_cad"] = ubiorigen["lu_fecha_cad"];dttest2["lu_fecha_elab"] = ubiorigen["lu_fecha_elab"];dttest2["lu_ubicacion_bap"] = destino;dttest2["lu_lote_bap"] = ubiorigen["lu_lote_bap"];dttest2["lu_stock"] = ubiorigen["lu_stock"];tblUbap.Rows.Add(dttest2);
@@ -298,7 +298,7 @@ namespace Wcf_PelsaTixMovilApi
                     string me = "select * from UBICACION_BAP with(nolock) where  nombre = '" + textoSql(destino) + "'";
                     DataTable dttubicacion = new LN_GENERAL().EjecutarConsulta(me);
                     if (dttubicacion != null && dttubicacion.Rows.Count > 0) { cn = dttubicacion.Rows[0]["UB_ID"].ToString(); }
-                    if (dtDatos2.Rows.Count > 0) { foreach (DataRow ddang in dtDatos2.Rows) { ddang["ubicacion"] = destino.ToUpper(); ddang["ub_id"] = cn; } }
+                    if (dtDatos2.Rows.Count > 0) { foreach (DataRow drDestino in dtDatos2.Rows) { drDestino["ubicacion"] = destino.ToUpper(); drDestino["ub_id"] = cn; } }
                     else { dtDatos2.Rows[0]["ubicacion"] = destino.ToUpper(); dtDatos2.Rows[0]["ub_id"] = cn; }
                     DataTable dtsaldoubicacionBap = tblUbap.Copy();
                     dtDatos = dtmaster.Copy();
@@ -1545,29 +1545,29 @@ namespace Wcf_PelsaTixMovilApi
                     DataTable dt2 = dtDatosProducto.DefaultView.ToTable();
                     if (dt2 != null && dt2.Rows.Count > 1)//debe existir primero en la master
                     {
-                        DataTable ggh = new DataTable();ggh.Columns.Add("lu_codigo"); ggh.Columns.Add("lu_lote_bap"); ggh.Columns.Add("lu_ubicacion_bap");
-                        ggh.PrimaryKey = new DataColumn[] { ggh.Columns["lu_codigo"], ggh.Columns["lu_lote_bap"], ggh.Columns["lu_ubicacion_bap"] };
+                        DataTable asignados = new DataTable();asignados.Columns.Add("lu_codigo"); asignados.Columns.Add("lu_lote_bap"); asignados.Columns.Add("lu_ubicacion_bap");
+                        asignados.PrimaryKey = new DataColumn[] { asignados.Columns["lu_codigo"], asignados.Columns["lu_lote_bap"], asignados.Columns["lu_ubicacion_bap"] };
                         int nn = 0;
                         foreach (DataRow dr in dt2.Rows)
                         {
                             if (cantidad == 0) { break; }
-                            DataRow dfgh = ggh.Rows.Find(new Object[] { item["codigo"], dr["lu_lote_bap"], dr["lu_ubicacion_bap"] });
+                            DataRow asignado = asignados.Rows.Find(new Object[] { item["codigo"], dr["lu_lote_bap"], dr["lu_ubicacion_bap"] });
                             dt2.DefaultView.RowFilter = "lu_codigo='" + item["codigo"].ToString() + "' and lu_lote_bap='"+dr["lu_lote_bap"].ToString()+ "' and lu_ubicacion_bap='" + dr["lu_ubicacion_bap"].ToString() + "'";dt2.DefaultView.Sort = ("fecha asc");
-                            DataTable zz= dt2.DefaultView.ToTable().Clone();
+                            DataTable datosLote= dt2.DefaultView.ToTable().Clone();
                             try {
-                                if (dfgh == null) {zz.Rows.Add(dt2.DefaultView.ToTable().Rows[0].ItemArray);}
-                                else { dt2.DefaultView.RowFilter = "lu_codigo='" + item["codigo"].ToString() + "' and lu_lote_bap='" + dr["lu_lote_bap"].ToString() + "' and lu_ubicacion_bap<>'" + dfgh["lu_ubicacion_bap"].ToString() + "'";DataTable hh = dt2.DefaultView.ToTable(); if (hh.Rows.Count > 0) { zz.Rows.Add(hh.DefaultView.ToTable().Rows[0].ItemArray); } }
-                                ggh.Rows.Add(new Object[]{item["codigo"],dr["lu_lote_bap"],dr["lu_ubicacion_bap"]});
-                                if (zz!=null&&zz.Rows.Count>0)
+                                if (asignado == null) {datosLote.Rows.Add(dt2.DefaultView.ToTable().Rows[0].ItemArray);}
+                                else { dt2.DefaultView.RowFilter = "lu_codigo='" + item["codigo"].ToString() + "' and lu_lote_bap='" + dr["lu_lote_bap"].ToString() + "' and lu_ubicacion_bap<>'" + asignado["lu_ubicacion_bap"].ToString() + "'";DataTable otrasUbicaciones = dt2.DefaultView.ToTable(); if (otrasUbicaciones.Rows.Count > 0) { datosLote.Rows.Add(otrasUbicaciones.DefaultView.ToTable().Rows[0].ItemArray); } }
+                                asignados.Rows.Add(new Object[]{item["codigo"],dr["lu_lote_bap"],dr["lu_ubicacion_bap"]});
+                                if (datosLote!=null&&datosLote.Rows.Count>0)
                                 {
                                     Int32 stock = Int32.Parse(dt2.Rows[nn]["lu_stock"].ToString());
                                     if (stock > cantidad)
                                     {
                                         item["cantidad"] = cantidad; item["etiqueta"] = dr["lu_lote_bap"];
-                                        item["stock"] = zz.Rows[0]["lu_stock"]; item["codunif"] = zz.Rows[0]["rfl_codigo_barras_unificado"];
-                                        item["ubicacion"] = zz.Rows[0]["lu_ubicacion_bap"]; item["ubicacionpk"] = zz.Rows[0]["ap_ubicacion_pk"]; item["lote_producto"] = zz.Rows[0]["rfl_lote"];
-                                        item["fecha_caducidad"] = zz.Rows[0]["fecha"]; item["fecha_elaboracion"] = zz.Rows[0]["fechaela"];
-                                        item["ub_id"] = zz.Rows[0]["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
+                                        item["stock"] = datosLote.Rows[0]["lu_stock"]; item["codunif"] = datosLote.Rows[0]["rfl_codigo_barras_unificado"];
+                                        item["ubicacion"] = datosLote.Rows[0]["lu_ubicacion_bap"]; item["ubicacionpk"] = datosLote.Rows[0]["ap_ubicacion_pk"]; item["lote_producto"] = datosLote.Rows[0]["rfl_lote"];
+                                        item["fecha_caducidad"] = datosLote.Rows[0]["fecha"]; item["fecha_elaboracion"] = datosLote.Rows[0]["fechaela"];
+                                        item["ub_id"] = datosLote.Rows[0]["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                         dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
                                         cantidad = 0;// de esta no sigue, porque el picking está lleno!!!
                                         break;
@@ -1575,10 +1575,10 @@ namespace Wcf_PelsaTixMovilApi
                                     else
                                     {
                                         item["cantidad"] = stock; item["etiqueta"] = dr["lu_lote_bap"];
-                                        item["stock"] = zz.Rows[0]["lu_stock"]; item["codunif"] = zz.Rows[0]["rfl_codigo_barras_unificado"];
-                                        item["ubicacion"] = zz.Rows[0]["lu_ubicacion_bap"]; item["ubicacionpk"] = zz.Rows[0]["ap_ubicacion_pk"];item["lote_producto"] = zz.Rows[0]["rfl_lote"];
-                                        item["fecha_caducidad"] = zz.Rows[0]["fecha"]; item["fecha_elaboracion"] = zz.Rows[0]["fechaela"];
-                                        item["ub_id"] = zz.Rows[0]["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
+                                        item["stock"] = datosLote.Rows[0]["lu_stock"]; item["codunif"] = datosLote.Rows[0]["rfl_codigo_barras_unificado"];
+                                        item["ubicacion"] = datosLote.Rows[0]["lu_ubicacion_bap"]; item["ubicacionpk"] = datosLote.Rows[0]["ap_ubicacion_pk"];item["lote_producto"] = datosLote.Rows[0]["rfl_lote"];
+                                        item["fecha_caducidad"] = datosLote.Rows[0]["fecha"]; item["fecha_elaboracion"] = datosLote.Rows[0]["fechaela"];
+                                        item["ub_id"] = datosLote.Rows[0]["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                         dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
                                         cantidad = cantidad - stock;
                                     }
@@ -1588,13 +1588,13 @@ namespace Wcf_PelsaTixMovilApi
                                     try
                                     {
                                         sql = "exec PA_RM_InformacioNoUnificada '" + textoSql(item["codigo"].ToString()) + "'";
-                                        zz = new LN_EASY().EjecutarSQL(sql);
+                                        datosLote = new LN_EASY().EjecutarSQL(sql);
                                         Int32 stock = Int32.Parse(dt2.Rows[nn]["lu_stock"].ToString());
                                         if (stock > cantidad)
                                         {
                                             item["cantidad"] = cantidad; item["etiqueta"] = dr["lu_lote_bap"];
                                             item["stock"] = dr["lu_stock"]; item["codunif"] = item["codigo"] + "SA";
-                                            item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"]; item["lote_producto"] = zz.Rows[0]["lote"];
+                                            item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"]; item["lote_producto"] = datosLote.Rows[0]["lote"];
                                             item["fecha_caducidad"] = dr["lu_fecha_cad"]; item["fecha_elaboracion"] = dr["fechaela"];
                                             item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                             dtSalidas.NewRow();
@@ -1606,7 +1606,7 @@ namespace Wcf_PelsaTixMovilApi
                                         {
                                             item["cantidad"] = stock; item["etiqueta"] = dr["lu_lote_bap"];
                                             item["stock"] = dr["lu_stock"]; item["codunif"] = (item["codigo"] + "SA");
-                                            item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"]; item["lote_producto"] = zz.Rows[0]["lote"];
+                                            item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"]; item["lote_producto"] = datosLote.Rows[0]["lote"];
                                             item["fecha_caducidad"] = dr["lu_fecha_cad"]; item["fecha_elaboracion"] = dr["fechaela"];
                                             item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                             dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
@@ -1628,16 +1628,16 @@ namespace Wcf_PelsaTixMovilApi
                             {
                                 if (cantidad == 0) { break; }
                                 dt2.DefaultView.RowFilter = "lu_codigo='" + item["codigo"].ToString() + "' and lu_lote_bap='" + dr["lu_lote_bap"].ToString() + "'";dt2.DefaultView.Sort = ("fecha desc");
-                                DataTable zz= dt2.DefaultView.ToTable().Clone();zz.Rows.Add(dt2.DefaultView.ToTable().Rows[0].ItemArray);
-                                if (zz!=null&&zz.Rows.Count>0)
+                                DataTable datosLote= dt2.DefaultView.ToTable().Clone();datosLote.Rows.Add(dt2.DefaultView.ToTable().Rows[0].ItemArray);
+                                if (datosLote!=null&&datosLote.Rows.Count>0)
                                 {
                                     Int32 stock = Int32.Parse(dt2.Rows[0]["lu_stock"].ToString());
                                     if (stock > cantidad)
                                     {
                                         item["cantidad"] = cantidad; item["etiqueta"] = dr["lu_lote_bap"];
-                                        item["stock"] = zz.Rows[0]["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
-                                        item["codunif"] = zz.Rows[0]["rfl_codigo_barras_unificado"]; item["lote_producto"] = zz.Rows[0]["rfl_lote"];
-                                        item["fecha_caducidad"] = zz.Rows[0]["fecha"]; item["fecha_elaboracion"] = zz.Rows[0]["fechaela"];
+                                        item["stock"] = datosLote.Rows[0]["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
+                                        item["codunif"] = datosLote.Rows[0]["rfl_codigo_barras_unificado"]; item["lote_producto"] = datosLote.Rows[0]["rfl_lote"];
+                                        item["fecha_caducidad"] = datosLote.Rows[0]["fecha"]; item["fecha_elaboracion"] = datosLote.Rows[0]["fechaela"];
                                         item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                         dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
                                         cantidad = 0;// de esta no sigue, porque el picking está lleno!!!
@@ -1646,9 +1646,9 @@ namespace Wcf_PelsaTixMovilApi
                                     else
                                     {
                                         item["cantidad"] = stock; item["etiqueta"] = dr["lu_lote_bap"];
-                                        item["stock"] = zz.Rows[0]["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
-                                        item["codunif"] = zz.Rows[0]["rfl_codigo_barras_unificado"]; item["lote_producto"] = zz.Rows[0]["rfl_lote"];
-                                        item["fecha_caducidad"] = zz.Rows[0]["fecha"]; item["fecha_elaboracion"] = zz.Rows[0]["fechaela"];
+                                        item["stock"] = datosLote.Rows[0]["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
+                                        item["codunif"] = datosLote.Rows[0]["rfl_codigo_barras_unificado"]; item["lote_producto"] = datosLote.Rows[0]["rfl_lote"];
+                                        item["fecha_caducidad"] = datosLote.Rows[0]["fecha"]; item["fecha_elaboracion"] = datosLote.Rows[0]["fechaela"];
                                         item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                         dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
                                         cantidad = cantidad - stock;
@@ -1659,13 +1659,13 @@ namespace Wcf_PelsaTixMovilApi
                                     try
                                     {
                                         sql = "exec PA_RM_InformacioNoUnificada '" + textoSql(item["codigo"].ToString()) + "'";
-                                        zz = new LN_EASY().EjecutarSQL(sql);
+                                        datosLote = new LN_EASY().EjecutarSQL(sql);
                                         Int32 stock = Int32.Parse(dt2.Rows[0]["lu_stock"].ToString());
                                         if (stock > cantidad)
                                         {
                                             item["cantidad"] = cantidad; item["etiqueta"] = dr["lu_lote_bap"];
                                             item["stock"] = dr["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
-                                            item["codunif"] = (item["codigo"] + "SA"); item["lote_producto"] = zz.Rows[0]["lote"];
+                                            item["codunif"] = (item["codigo"] + "SA"); item["lote_producto"] = datosLote.Rows[0]["lote"];
                                             item["fecha_caducidad"] = dr["lu_fecha_cad"]; item["fecha_elaboracion"] = dr["fechaela"];
                                             item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                             dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
@@ -1676,7 +1676,7 @@ namespace Wcf_PelsaTixMovilApi
                                         {
                                             item["cantidad"] = stock; item["etiqueta"] = dr["lu_lote_bap"];
                                             item["stock"] = dr["lu_stock"]; item["ubicacion"] = dr["lu_ubicacion_bap"]; item["ubicacionpk"] = dr["ap_ubicacion_pk"];
-                                            item["codunif"] = (item["codigo"] + "SA"); item["lote_producto"] = zz.Rows[0]["lote"];
+                                            item["codunif"] = (item["codigo"] + "SA"); item["lote_producto"] = datosLote.Rows[0]["lote"];
                                             item["fecha_caducidad"] = dr["lu_fecha_cad"]; item["fecha_elaboracion"] = dr["fechaela"];
                                             item["ub_id"] = dr["UB_ID"];item["actual"] = "0"; item["fecha"] = DateTime.Now.ToString(); item["ean"] = dr["codigo_barra"];
                                             dtSalidas.NewRow(); dtSalidas.Rows.Add(item.ItemArray);
@@ -1744,38 +1744,38 @@ namespace Wcf_PelsaTixMovilApi
                     if (tblReavastecimiento.Rows.Count == 0) { pickinggg.DefaultView.RowFilter = "ap_ubicacion_pk like ('O%')"; tblReavastecimiento = pickinggg.DefaultView.ToTable(); }
                     if (tblReavastecimiento.Rows.Count == 0) { pickinggg.DefaultView.RowFilter = "ap_ubicacion_pk like ('B%')"; tblReavastecimiento = pickinggg.DefaultView.ToTable(); }
                     if (tblReavastecimiento.Rows.Count == 0) { pickinggg.DefaultView.RowFilter = "ap_ubicacion_pk like ('I%')"; tblReavastecimiento = pickinggg.DefaultView.ToTable(); }
-                    DataTable xd = dtDatosProducto.Clone();
+                    DataTable lotesUnicos = dtDatosProducto.Clone();
                     try
                     {
                         foreach (DataRow dr in dtDatosProducto.Rows)
                         {
-                            xd.DefaultView.RowFilter = "lu_codigo='" + dr["lu_codigo"].ToString() + "' and lu_ubicacion_bap='" + dr["lu_ubicacion_bap"].ToString() + "' and rfl_lote='" + dr["rfl_lote"].ToString() + "'";
-                            if (xd.DefaultView.ToTable().Rows.Count == 0)
+                            lotesUnicos.DefaultView.RowFilter = "lu_codigo='" + dr["lu_codigo"].ToString() + "' and lu_ubicacion_bap='" + dr["lu_ubicacion_bap"].ToString() + "' and rfl_lote='" + dr["rfl_lote"].ToString() + "'";
+                            if (lotesUnicos.DefaultView.ToTable().Rows.Count == 0)
                             {
-                                xd.DefaultView.RowFilter = "lu_ubicacion_bap='" + dr["lu_ubicacion_bap"].ToString() + "' and lu_lote_bap='" + dr["lu_lote_bap"].ToString() + "' and lu_fecha_cad='" + dr["lu_fecha_cad"].ToString() + "'";
-                                if (xd.DefaultView.ToTable().Rows.Count == 0)
+                                lotesUnicos.DefaultView.RowFilter = "lu_ubicacion_bap='" + dr["lu_ubicacion_bap"].ToString() + "' and lu_lote_bap='" + dr["lu_lote_bap"].ToString() + "' and lu_fecha_cad='" + dr["lu_fecha_cad"].ToString() + "'";
+                                if (lotesUnicos.DefaultView.ToTable().Rows.Count == 0)
                                 {
-                                    DataRow dx = xd.NewRow();
-                                    dx["lu_codigo"] = dr["lu_codigo"];
-                                    dx["lu_fecha_cad"] = dr["lu_fecha_cad"];
-                                    dx["lu_ubicacion_bap"] = dr["lu_ubicacion_bap"];
-                                    dx["lu_lote_bap"] = dr["lu_lote_bap"];
-                                    dx["lu_stock"] = dr["lu_stock"];
-                                    dx["codigo_barra"] = dr["codigo_barra"];
-                                    dx["rfl_codigo_barras_unificado"] = dr["rfl_codigo_barras_unificado"];
-                                    dx["rfl_lote"] = dr["rfl_lote"];
-                                    dx["fecha"] = dr["fecha"];
-                                    dx["UB_ID"] = dr["UB_ID"];
-                                    dx["PR_NOMBRE"] = dr["PR_NOMBRE"];
-                                    dx["ap_ubicacion_pk"] = dr["ap_ubicacion_pk"];
-                                    dx["ap_cantidad_enviada"] = dr["ap_cantidad_enviada"];
-                                    dx["ap_estado_abast"] = dr["ap_estado_abast"];
-                                    dx["fechaela"] = dr["fechaela"];
-                                    xd.Rows.Add(dx);
+                                    DataRow drLote = lotesUnicos.NewRow();
+                                    drLote["lu_codigo"] = dr["lu_codigo"];
+                                    drLote["lu_fecha_cad"] = dr["lu_fecha_cad"];
+                                    drLote["lu_ubicacion_bap"] = dr["lu_ubicacion_bap"];
+                                    drLote["lu_lote_bap"] = dr["lu_lote_bap"];
+                                    drLote["lu_stock"] = dr["lu_stock"];
+                                    drLote["codigo_barra"] = dr["codigo_barra"];
+                                    drLote["rfl_codigo_barras_unificado"] = dr["rfl_codigo_barras_unificado"];
+                                    drLote["rfl_lote"] = dr["rfl_lote"];
+                                    drLote["fecha"] = dr["fecha"];
+                                    drLote["UB_ID"] = dr["UB_ID"];
+                                    drLote["PR_NOMBRE"] = dr["PR_NOMBRE"];
+                                    drLote["ap_ubicacion_pk"] = dr["ap_ubicacion_pk"];
+                                    drLote["ap_cantidad_enviada"] = dr["ap_cantidad_enviada"];
+                                    drLote["ap_estado_abast"] = dr["ap_estado_abast"];
+                                    drLote["fechaela"] = dr["fechaela"];
+                                    lotesUnicos.Rows.Add(drLote);
                                 }
                             }
                         }
-                        dtDatosProducto = xd;
+                        dtDatosProducto = lotesUnicos;
                     }
                     catch (Exception ex) 
                     {
@@ -1813,11 +1813,11 @@ namespace Wcf_PelsaTixMovilApi
                                     try
                                     {
                                         dtDatosProducto.DefaultView.RowFilter = "lu_codigo='" + DR["asl_codigo"].ToString() + "' AND lu_ubicacion_bap='" + DR["asl_ubicacion"].ToString() + "'";
-                                        DataTable aa = dtDatosProducto.DefaultView.ToTable();
+                                        DataTable lotesUbicacion = dtDatosProducto.DefaultView.ToTable();
                                         resrvados = resrvados + ",'" + DR["asl_codigo"].ToString() + "'";
-                                        if (aa.Rows.Count > 0)
+                                        if (lotesUbicacion.Rows.Count > 0)
                                         {
-                                            if (Int32.Parse(aa.Rows[0]["lu_stock"].ToString()) > Int32.Parse(DR["asl_cantidad"].ToString()))
+                                            if (Int32.Parse(lotesUbicacion.Rows[0]["lu_stock"].ToString()) > Int32.Parse(DR["asl_cantidad"].ToString()))
                                             {
                                                 DataTable tblReservas = dtM.Copy();
                                                 tblReservas.DefaultView.RowFilter = "ap_codigo='" + DR["asl_codigo"].ToString() + "' and ap_nombre='" + DR["asl_ubicacion"].ToString() + "'";
@@ -1833,7 +1833,7 @@ namespace Wcf_PelsaTixMovilApi
                                                             dr["cantidad"] = clp; dr["codigo"] = DR["asl_codigo"];
                                                             dr["ubicacion"] = DR["asl_ubicacion"];
                                                             dr["ubicacionpk"] = (tblReservas.Rows[0]["ap_ubicacion_pk"].ToString()); dr["descripcion"] = (tblReservas.Rows[0]["ap_nombre"].ToString());
-                                                            dr["bodega"] = "PICKING"; dr["ub_id"] = (aa.Rows[0]["ub_id"].ToString()); dr["valor_proveedor"] = tblReservas.Rows[0]["ap_convertibilidad"];
+                                                            dr["bodega"] = "PICKING"; dr["ub_id"] = (lotesUbicacion.Rows[0]["ub_id"].ToString()); dr["valor_proveedor"] = tblReservas.Rows[0]["ap_convertibilidad"];
                                                             dtDatos.Rows.Add(dr); resrvados = resrvados + ",'" + DR["asl_codigo"].ToString() + "'";
                                                             total += clp;
                                                             DataRow dr2 = tblReserva.NewRow();
@@ -1881,15 +1881,15 @@ namespace Wcf_PelsaTixMovilApi
                                 {//CARGAR HASTA ROTACIÓN ALTA//UNA SOLA TABLA
                                     dt2.DefaultView.RowFilter = "lu_codigo not in(" + resrvados + ")"; dt2 = dt2.DefaultView.ToTable(); resrvados = resrvados + ",'" + item["ap_codigo"].ToString() + "'";
                                     dt2.DefaultView.RowFilter = "lu_codigo='" + item["ap_codigo"].ToString() + "' AND lu_ubicacion_bap='" + item["ap_nombre"].ToString() + "'";
-                                    DataTable aa = dt2.DefaultView.ToTable();
+                                    DataTable lotesUbicacion = dt2.DefaultView.ToTable();
                                     DataRow dr = dtDatos.NewRow();
-                                    if (aa.Rows.Count > 0)
+                                    if (lotesUbicacion.Rows.Count > 0)
                                     {
                                         Int32 clp = Int32.Parse(item["ap_cantidad_bap"].ToString());
                                         dr["cantidad"] = clp; dr["codigo"] = item["ap_codigo"];
                                         dr["ubicacion"] = item["ap_nombre"];
-                                        dr["ubicacionpk"] = item["ap_ubicacion_pk"].ToString(); dr["descripcion"] = (aa.Rows[0]["PR_NOMBRE"].ToString());
-                                        dr["bodega"] = "PICKING"; dr["ub_id"] = aa.Rows[0]["ub_id"].ToString(); dr["valor_proveedor"] = item["ap_convertibilidad"];
+                                        dr["ubicacionpk"] = item["ap_ubicacion_pk"].ToString(); dr["descripcion"] = (lotesUbicacion.Rows[0]["PR_NOMBRE"].ToString());
+                                        dr["bodega"] = "PICKING"; dr["ub_id"] = lotesUbicacion.Rows[0]["ub_id"].ToString(); dr["valor_proveedor"] = item["ap_convertibilidad"];
                                         dtDatos.Rows.Add(dr); total += clp;
                                         DataRow dr2 = tblReserva.NewRow();
                                         dr2["asl_cantidad"] = clp; dr2["asl_codigo"] = item["ap_codigo"];
@@ -2277,11 +2277,11 @@ namespace Wcf_PelsaTixMovilApi
                 }
             }
             dtHh.TableName = "PL_PerchadoMovil";
-            String fgh = "";
+            String respuesta = "";
             tblUbap.TableName = "PL_Lote_Ub";
-            fgh = new LN_GENERAL().GuardarProcesoAbastecimientoSwitch(new Object[] { dtDet, dtMov, dtUbicacion, dtpk, dtCab, dtHh, tblUbap, dtPicking, dtDatos, tblReserva, }, "", solicitud);
-            if (fgh.Equals("OK")) { return generarMensajeJson("ok", "guardarSalidaBap", "Las salida por abatecimiento, se ha guardado correctamente."); }
-            else { return generarMensajeJson("error", "guardarSalidaBap", "Se generó un error durante el guardado... \n" + fgh + "\nIntente de nuevo"); }
+            respuesta = new LN_GENERAL().GuardarProcesoAbastecimientoSwitch(new Object[] { dtDet, dtMov, dtUbicacion, dtpk, dtCab, dtHh, tblUbap, dtPicking, dtDatos, tblReserva, }, "", solicitud);
+            if (respuesta.Equals("OK")) { return generarMensajeJson("ok", "guardarSalidaBap", "Las salida por abatecimiento, se ha guardado correctamente."); }
+            else { return generarMensajeJson("error", "guardarSalidaBap", "Se generó un error durante el guardado... \n" + respuesta + "\nIntente de nuevo"); }
         }
     }
 }
