@@ -84,7 +84,7 @@ namespace Wcf_PelsaTixMovilApi
             }
             catch (Exception e)
             {
-                DataTable dterror = null; dterror = new DataTable();
+                DataTable dterror = new DataTable();
                 dterror.Columns.Add("respuesta", typeof(String));
                 dterror.Columns.Add("proceso", typeof(String));
                 dterror.Columns.Add("mensaje", typeof(String));
@@ -313,7 +313,7 @@ namespace Wcf_PelsaTixMovilApi
             }
             catch (System.Exception e)
             {
-                return generarMensajeJson("error", "guardarUnificacionUbicaciones", "Error, " + e.Message.ToString());
+                return generarMensajeJson("error", "guardarUnificacionUbicaciones", "Error, " + e.Message);
             }
         }
 
@@ -508,7 +508,7 @@ namespace Wcf_PelsaTixMovilApi
                     com = "select lu_stock from PL_Lote_Ub (nolock) where lu_codigo='" + textoSql(dr["codigo"].ToString()) + "' and lu_fecha_cad='" + textoSql(dr["fecha_caducidad"].ToString()) + "' and lu_ubicacion_bap='" + textoSql(dr["ubicacion"].ToString()) + "' and lu_lote_bap='" + textoSql(dr["lote_asignado"].ToString()) + "'";
                     DataTable dtstock = new LN_GENERAL().EjecutarConsulta(com);
                     if (dtstock != null && dtstock.Rows.Count > 0) { stco = Int32.Parse(dtstock.Rows[0]["lu_stock"].ToString()); }
-                    drl["pm_stock"] = stco.ToString() == null ? "" : stco.ToString();
+                    drl["pm_stock"] = stco.ToString();
                     drl["pm_bodega"] = "BAP"; drl["pm_cantidad"] = dr["cantidad"];drl["pm_valor_proveedor"] = dr["valor_proveedor"]; drl["pm_lote_asignado"] = dr["lote_asignado"];
                     drl["pm_lote_producto"] = dr["lote_producto"]; drl["pm_fecha_caducidad"] = dr["fecha_caducidad"]; drl["pm_fecha_elaboracion"] = dr["fecha_elaboracion"];
                     drl["pm_perchador"] = usuario; drl["pm_fecha"] = fecha.ToString("yyyy/MM/dd HH:mm:ss.fff");
@@ -672,7 +672,7 @@ namespace Wcf_PelsaTixMovilApi
                     com = "select lu_stock from PL_Lote_Ub (nolock) where lu_codigo='" + textoSql(dr["codigo"].ToString()) + "' and lu_fecha_cad='" + textoSql(dr["fecha_caducidad"].ToString()) + "' and lu_ubicacion_bap='" + textoSql(dr["ubicacion"].ToString()) + "' and lu_lote_bap='" + textoSql(dr["lote_asignado"].ToString()) + "'";
                     DataTable dtstock = new LN_GENERAL().EjecutarConsulta(com);
                     if (dtstock != null && dtstock.Rows.Count > 0) { stco = Int32.Parse(dtstock.Rows[0]["lu_stock"].ToString()); }
-                    drl["pm_stock"] = stco.ToString() == null ? "" : stco.ToString();
+                    drl["pm_stock"] = stco.ToString();
                     drl["pm_bodega"] = "BAP"; drl["pm_cantidad"] = dr["cantidad"];
                     drl["pm_valor_proveedor"] = dr["valor_proveedor"]; drl["pm_lote_asignado"] = dr["lote_asignado"];
                     drl["pm_lote_producto"] = dr["lote_producto"]; drl["pm_fecha_caducidad"] = dr["fecha_caducidad"];
@@ -973,7 +973,7 @@ namespace Wcf_PelsaTixMovilApi
                     com = "select lu_stock from PL_Lote_Ub with(nolock) where lu_codigo='" + textoSql(dr["codigo"].ToString()) + "' and lu_fecha_cad='" + textoSql(dr["fecha_caducidad"].ToString()) + "' and lu_fecha_elab='" + textoSql(dr["fecha_elaboracion"].ToString()) + "' and lu_ubicacion_bap='" + textoSql(dr["ubicacion"].ToString()) + "' and lu_lote_bap='" + textoSql(dr["lote_asignado"].ToString()) + "'";
                     DataTable dtstock = new LN_GENERAL().EjecutarConsulta(com);
                     if (dtstock != null && dtstock.Rows.Count > 0) { stco = Int32.Parse(dtstock.Rows[0]["lu_stock"].ToString()); }
-                    drl["pm_stock"] = stco.ToString() == null ? "" : stco.ToString();
+                    drl["pm_stock"] = stco.ToString();
                     drl["pm_bodega"] = "BAP"; drl["pm_cantidad"] = dr["cantidad"];
                     drl["pm_valor_proveedor"] = dr["valor_proveedor"]; drl["pm_lote_asignado"] = dr["lote_asignado"];
                     drl["pm_lote_producto"] = dr["lote_producto"]; drl["pm_fecha_caducidad"] = dr["fecha_caducidad"];
@@ -1241,7 +1241,7 @@ namespace Wcf_PelsaTixMovilApi
                 if (respuesta.Equals("OK")) { return generarMensajeJson("ok", "guardarSalidaExtraordinaria", "La Salida Extraordinaria se ha guardado correctamente."); }
                 return generarMensajeJson("error", "guardarSalidaExtraordinaria", "Se generó un error durante el guardado... \n" + respuesta + "\nIntente de nuevo");
             }
-            catch (System.Exception ex) { return generarMensajeJson("error", "guardarSalidaExtraordinaria", "Error: " + ex.Message.ToString()); }
+            catch (System.Exception ex) { return generarMensajeJson("error", "guardarSalidaExtraordinaria", "Error: " + ex.Message); }
         }
 
         ////////////////////////////PICKING DE SALIDAS ABASTECIMIENTO
@@ -1335,7 +1335,7 @@ namespace Wcf_PelsaTixMovilApi
         public DataTable CargarInformacionSalidasBap(String bodega)
         {
             Maxcajas = 40;
-            dtDatos = new DataTable(); dtDatos = estructuraSalidas(); tblReserva = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_AsignaListaSalida_tmp (nolock)");
+            dtDatos = estructuraSalidas(); tblReserva = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_AsignaListaSalida_tmp (nolock)");
             tblUbap = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_Lote_Ub (nolock)");
             GetEmpresas();
             tblcontrol = new DataTable();
@@ -1411,7 +1411,7 @@ namespace Wcf_PelsaTixMovilApi
         public DataTable ReservarInformacionSalidasBap(String bodega,String aprovisionamiento,String usuario)
         {
             Maxcajas = 40;
-            dtDatos = new DataTable(); dtDatos = estructuraSalidas(); tblReserva = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_AsignaListaSalida_tmp (nolock)");
+            dtDatos = estructuraSalidas(); tblReserva = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_AsignaListaSalida_tmp (nolock)");
             tblUbap = new LN_GENERAL().EjecutarConsulta("select top 0 * from PL_Lote_Ub (nolock)");
             GetEmpresas();
             tblcontrol = new DataTable();
@@ -1487,48 +1487,44 @@ namespace Wcf_PelsaTixMovilApi
 
         public DataTable simplificar(DataTable datos,DataTable Lotes)
         {
-            try
-            {
-                DataTable dscargar = datos.Clone();
-                DataTable fil = datos.Copy();
-                try { fil = datos.DefaultView.ToTable(true, new[] { "ap_codigo" }); fil.PrimaryKey = new DataColumn[] { fil.Columns["ap_codigo"] }; }
-                catch
-                {//SE GENERA POR DEMORAS EN LA DATATABLE
-                    String ifcodigos = "''";
-                    DataTable tblnew = fil.Clone();
-                    foreach (DataRow dr in fil.Rows)
-                    {
-                        if (!ifcodigos.Contains(dr["ap_codigo"].ToString()))
-                        {
-                            ifcodigos = ifcodigos + ",'" + dr["ap_codigo"].ToString().Replace(" ", "") + "'"; tblnew.Rows.Add(dr.ItemArray);
-                        }
-                    }
-                    tblnew = tblnew.DefaultView.ToTable(true, new[] { "ap_codigo" }); tblnew.PrimaryKey = new DataColumn[] { tblnew.Columns["ap_codigo"] };
-                    fil = tblnew.Copy();
-                }
+            DataTable dscargar = datos.Clone();
+            DataTable fil = datos.Copy();
+            try { fil = datos.DefaultView.ToTable(true, new[] { "ap_codigo" }); fil.PrimaryKey = new DataColumn[] { fil.Columns["ap_codigo"] }; }
+            catch
+            {//SE GENERA POR DEMORAS EN LA DATATABLE
+                String ifcodigos = "''";
+                DataTable tblnew = fil.Clone();
                 foreach (DataRow dr in fil.Rows)
-                { 
-                    DataTable dttmp = datos.Copy();
-                    dttmp.DefaultView.RowFilter = "ap_codigo='" + dr["ap_codigo"].ToString() + "'"; dttmp = dttmp.DefaultView.ToTable();
-                    DataRow dr2 = dttmp.Rows[0];
-                    //el método busca comparar si es posible meter toda la cantidad y si no cogera el item que le envía.. de manera normal
-                    if (dttmp!=null&&dttmp.Rows.Count>0)
-                    {//SI LA CANTIDAD NO ME ALCANZA PARA REALIZAR EL PEDIDO??!!! TENDRE QUE DIVIDIR
-                        if (Int32.Parse(dttmp.Rows[0]["ap_unidades_bap"].ToString()) < Int32.Parse(dttmp.Rows[0]["ap_cantidad_bap"].ToString()))
-                        {//simplificando los picking para disminuir velocidad de carga de datos...
-                            dr2["ap_cantidad_bap"] = dttmp.Rows[0]["ap_unidades_bap"];
-                            dr2["ap_cantidad_picking"] = Int32.Parse(dttmp.Rows[0]["ap_unidades_bap"].ToString()) * Int32.Parse(dttmp.Rows[0]["ap_convertibilidad"].ToString());
-                            dr2["ap_nombre"] = dttmp.Rows[0]["ap_nombre"];
-                            dr2["ap_ubicacion_bap"] = dttmp.Rows[0]["ap_ubicacion_bap"];
-                            dr2["ap_observacion_aprovisionamiento"] = "abast pk";
-                            dscargar.Rows.Add(dr2.ItemArray);
-                        }
-                        else { dscargar.Rows.Add(dr2.ItemArray);}
+                {
+                    if (!ifcodigos.Contains(dr["ap_codigo"].ToString()))
+                    {
+                        ifcodigos = ifcodigos + ",'" + dr["ap_codigo"].ToString().Replace(" ", "") + "'"; tblnew.Rows.Add(dr.ItemArray);
                     }
                 }
-                return dscargar;
+                tblnew = tblnew.DefaultView.ToTable(true, new[] { "ap_codigo" }); tblnew.PrimaryKey = new DataColumn[] { tblnew.Columns["ap_codigo"] };
+                fil = tblnew.Copy();
             }
-            catch (Exception) { throw; }
+            foreach (DataRow dr in fil.Rows)
+            { 
+                DataTable dttmp = datos.Copy();
+                dttmp.DefaultView.RowFilter = "ap_codigo='" + dr["ap_codigo"].ToString() + "'"; dttmp = dttmp.DefaultView.ToTable();
+                DataRow dr2 = dttmp.Rows[0];
+                //el método busca comparar si es posible meter toda la cantidad y si no cogera el item que le envía.. de manera normal
+                if (dttmp!=null&&dttmp.Rows.Count>0)
+                {//SI LA CANTIDAD NO ME ALCANZA PARA REALIZAR EL PEDIDO??!!! TENDRE QUE DIVIDIR
+                    if (Int32.Parse(dttmp.Rows[0]["ap_unidades_bap"].ToString()) < Int32.Parse(dttmp.Rows[0]["ap_cantidad_bap"].ToString()))
+                    {//simplificando los picking para disminuir velocidad de carga de datos...
+                        dr2["ap_cantidad_bap"] = dttmp.Rows[0]["ap_unidades_bap"];
+                        dr2["ap_cantidad_picking"] = Int32.Parse(dttmp.Rows[0]["ap_unidades_bap"].ToString()) * Int32.Parse(dttmp.Rows[0]["ap_convertibilidad"].ToString());
+                        dr2["ap_nombre"] = dttmp.Rows[0]["ap_nombre"];
+                        dr2["ap_ubicacion_bap"] = dttmp.Rows[0]["ap_ubicacion_bap"];
+                        dr2["ap_observacion_aprovisionamiento"] = "abast pk";
+                        dscargar.Rows.Add(dr2.ItemArray);
+                    }
+                    else { dscargar.Rows.Add(dr2.ItemArray);}
+                }
+            }
+            return dscargar;
         }
 
         public DataTable Lotes(DataTable data,DataTable dtDatosProducto,int total)
