@@ -757,29 +757,26 @@ namespace Wcf_PelsaTixMovilApi
         {
             try
             {
-                if (!"no".Equals("si"))// por defecto es no, porque no existe entrada...
+                DataRow dr = tblUbap.NewRow();
+                String sql = "select * from PL_Lote_Ub with(nolock) where lu_codigo='" + textoSql(codigo) + "' and lu_fecha_cad='" + textoSql(fvenc.Replace('/', '-')) + "' and lu_ubicacion_bap='" + textoSql(ubicacion) + "' and lu_lote_bap='" + textoSql(lasignado) + "'";
+                DataTable verUbicacion = new LN_GENERAL().EjecutarConsulta(sql);
+                if (verUbicacion != null && verUbicacion.Rows.Count > 0)
                 {
-                    DataRow dr = tblUbap.NewRow();
-                    String sql = "select * from PL_Lote_Ub with(nolock) where lu_codigo='" + textoSql(codigo) + "' and lu_fecha_cad='" + textoSql(fvenc.Replace('/', '-')) + "' and lu_ubicacion_bap='" + textoSql(ubicacion) + "' and lu_lote_bap='" + textoSql(lasignado) + "'";
-                    DataTable verUbicacion = new LN_GENERAL().EjecutarConsulta(sql);
-                    if (verUbicacion != null && verUbicacion.Rows.Count > 0)
-                    {
-                        dr["lu_codigo"] = verUbicacion.Rows[0]["lu_codigo"]; dr["lu_fecha_cad"] = verUbicacion.Rows[0]["lu_fecha_cad"];
-                        if (verUbicacion.Rows[0]["lu_fecha_elab"].ToString().Length == 0) { if (felab.Length == 7) { dr["lu_fecha_elab"] = felab.Replace('/', '-') + "-01"; } else { dr["lu_fecha_elab"] = felab.Replace('/', '-'); } }//Se completa la fecha felab
-                        else { dr["lu_fecha_elab"] = verUbicacion.Rows[0]["lu_fecha_elab"]; }
-                        dr["lu_ubicacion_bap"] = verUbicacion.Rows[0]["lu_ubicacion_bap"];
-                        dr["lu_lote_bap"] = verUbicacion.Rows[0]["lu_lote_bap"];
-                        if (Int32.Parse(verUbicacion.Rows[0]["lu_stock"].ToString()) >= 0)
-                        { dr["lu_stock"] = Int32.Parse(verUbicacion.Rows[0]["lu_stock"].ToString()) + cantidades; }
-                        else { dr["lu_stock"] = cantidades; }
-                    }
-                    else
-                    {
-                        dr["lu_codigo"] = codigo; dr["lu_fecha_cad"] = fvenc.Replace('/', '-'); dr["lu_fecha_elab"] = felab.Replace('/', '-');
-                        dr["lu_ubicacion_bap"] = ubicacion; dr["lu_lote_bap"] = lasignado; dr["lu_stock"] = cantidades;
-                    }
-                    tblUbap.Rows.Add(dr);
+                    dr["lu_codigo"] = verUbicacion.Rows[0]["lu_codigo"]; dr["lu_fecha_cad"] = verUbicacion.Rows[0]["lu_fecha_cad"];
+                    if (verUbicacion.Rows[0]["lu_fecha_elab"].ToString().Length == 0) { if (felab.Length == 7) { dr["lu_fecha_elab"] = felab.Replace('/', '-') + "-01"; } else { dr["lu_fecha_elab"] = felab.Replace('/', '-'); } }//Se completa la fecha felab
+                    else { dr["lu_fecha_elab"] = verUbicacion.Rows[0]["lu_fecha_elab"]; }
+                    dr["lu_ubicacion_bap"] = verUbicacion.Rows[0]["lu_ubicacion_bap"];
+                    dr["lu_lote_bap"] = verUbicacion.Rows[0]["lu_lote_bap"];
+                    if (Int32.Parse(verUbicacion.Rows[0]["lu_stock"].ToString()) >= 0)
+                    { dr["lu_stock"] = Int32.Parse(verUbicacion.Rows[0]["lu_stock"].ToString()) + cantidades; }
+                    else { dr["lu_stock"] = cantidades; }
                 }
+                else
+                {
+                    dr["lu_codigo"] = codigo; dr["lu_fecha_cad"] = fvenc.Replace('/', '-'); dr["lu_fecha_elab"] = felab.Replace('/', '-');
+                    dr["lu_ubicacion_bap"] = ubicacion; dr["lu_lote_bap"] = lasignado; dr["lu_stock"] = cantidades;
+                }
+                tblUbap.Rows.Add(dr);
             }
             catch (Exception e) { throw new System.Exception("Error: " + e.ToString()); }
         }
